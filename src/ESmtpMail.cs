@@ -4,6 +4,7 @@ using System.Net.Mail;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;
+using System.Text.RegularExpressions;
 namespace AlleNex.Utility
 {
     /// <summary>
@@ -350,25 +351,21 @@ namespace AlleNex.Utility
             int StreamSize;
             string returnCommand = "";
             Byte[] ReadBytes = new Byte[1024];
-            try
+            do
             {
-                StreamSize = netStream.Read(ReadBytes, 0, ReadBytes.Length);
-            }
-            catch
-            {
-                MessageError = "网络连接错误";
-                return "false";
-            }
-            if (StreamSize == 0)
-            {
-                return returnCommand;
-            }
-            else
-            {
-                returnCommand = Encoding.Default.GetString(ReadBytes).Substring(0, StreamSize);
-                logs += returnCommand;
-                return returnCommand;
-            }
+                try
+                {
+                    StreamSize = netStream.Read(ReadBytes, 0, ReadBytes.Length);
+                }
+                catch
+                {
+                    MessageError = "网络连接错误";
+                    return "false";
+                }
+                returnCommand += Encoding.Default.GetString(ReadBytes, 0, StreamSize);
+            } while (StreamSize > 0 && !Regex.IsMatch(returnCommand, @"(^|\n)\d{3}( .*)?\r\n$")); //读到完整的最后一行
+            logs += returnCommand;
+            return returnCommand;
         }
 
 
