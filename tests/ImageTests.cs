@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Web;
@@ -104,8 +105,7 @@ namespace AlleNex.Utility.Tests
 				int n = 0;
 				foreach (string path in new string[] { "/a.png", "/b.gif", "/c" })
 				{
-					string file = Array.Find(saver.Files, f => File.ReadAllBytes(Path.Combine(Root, f)).Length == served[path].Value.Length
-						&& Convert.ToBase64String(File.ReadAllBytes(Path.Combine(Root, f))) == Convert.ToBase64String(served[path].Value));
+					string file = Array.Find(saver.Files, f => File.ReadAllBytes(Path.Combine(Root, f)).SequenceEqual(served[path].Value));
 					Assert.NotNull(file);
 					Assert.StartsWith("upload/", file);
 					names[n++] = file;

@@ -112,7 +112,6 @@ namespace AlleNex.Utility.Tests
 		{
 			string subject = "plain " + Guid.NewGuid();
 			ESmtpMail mail = Mail("");
-			mail.Charset = "UTF-8";
 			Assert.True(mail.Send("127.0.0.1:" + peer.Port, "sender@example.com", "Sender", "", "to@example.com", "收件人", subject, "text only"), mail.ErrorMessage);
 
 			string message = peer.Received(subject);
