@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using AlleNex.Utility;
 using Xunit;
 
@@ -28,17 +27,16 @@ namespace AlleNex.Utility.Tests
 			Port = int.Parse(peer.StandardOutput.ReadLine());
 		}
 
-		// the message the peer received for this subject, with its envelope lines first
+		// the message the peer received for this subject, with its envelope lines first (written before its 250 reply)
 		public string Received(string subject)
 		{
 			string header = "Subject:=?UTF-8?B?" + Convert.ToBase64String(Encoding.UTF8.GetBytes(subject)) + "?=";
-			for (int i = 0; i < 100; i++, Thread.Sleep(50))
-				foreach (string file in Directory.GetFiles(Folder, "*.eml"))
-				{
-					string text = File.ReadAllText(file);
-					if (text.Contains(header))
-						return text;
-				}
+			foreach (string file in Directory.GetFiles(Folder, "*.eml"))
+			{
+				string text = File.ReadAllText(file);
+				if (text.Contains(header))
+					return text;
+			}
 			return null;
 		}
 

@@ -16,10 +16,8 @@ class Handler:
 
     async def handle_DATA(self, server, session, envelope):
         head = "X-Peer-Auth: %s\r\nX-Peer-Rcpt: %s\r\n" % (bool(session.authenticated), ",".join(envelope.rcpt_tos))
-        path = os.path.join(folder, "%d.eml" % len(os.listdir(folder)))
-        with open(path + ".part", "wb") as f:
+        with open(os.path.join(folder, "%d.eml" % len(os.listdir(folder))), "wb") as f:
             f.write(head.encode() + envelope.original_content)
-        os.rename(path + ".part", path)
         return "250 OK"
 
 def authenticator(server, session, envelope, mechanism, auth_data):
