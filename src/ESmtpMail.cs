@@ -237,7 +237,7 @@ namespace AlleNex.Utility
         // b64encode
         private string B64Encode(string strInput)
         {
-            Byte[] arrInput = Encoding.Default.GetBytes(strInput);
+            Byte[] arrInput = (Charset == "" ? Encoding.Default : Encoding.GetEncoding(Charset)).GetBytes(strInput);
             return Convert.ToBase64String(arrInput);
         }
 
@@ -433,7 +433,8 @@ namespace AlleNex.Utility
             }
             netStream = tcpsmtp.GetStream();
 
-            HashInit();
+            if (CodeRespond.Count == 0)
+                HashInit();
             string str = ReadCommand();
             if (CodeRespond[str.Substring(0, str.Length >= 3 ? 3 : str.Length)] == null)
             {
@@ -505,12 +506,15 @@ namespace AlleNex.Utility
                     strMessage += "Reply-To: " + ReplyTo + crlf;
                 }
                 strMessage += "To:" + RecipientName + "<" + alTo[0] + ">" + crlf;
-                strMessage += "CC:";//抄送
-                for (int i = 1; i < alTo.Count; i++)
+                if (alTo.Count > 1)
                 {
-                    strMessage += "<" + alTo[i] + ">,";
+                    strMessage += "CC:";//抄送
+                    for (int i = 1; i < alTo.Count; i++)
+                    {
+                        strMessage += (i > 1 ? "," : "") + "<" + alTo[i] + ">";
+                    }
+                    strMessage += crlf;
                 }
-                strMessage += crlf;
                 if (Charset == "")
                 {
                     strMessage += "Subject:" + Subject + crlf;
@@ -523,7 +527,7 @@ namespace AlleNex.Utility
                     strMessage += "?=";
                     strMessage += crlf;
                 }
-                strMessage += "X-Priority:" + _strPriority;
+                strMessage += "X-Priority:" + (_strPriority == "High" ? "1" : _strPriority == "Low" ? "5" : "3");
                 strMessage += crlf;
                 strMessage += "X-MSMail-Priority:" + _strPriority;
                 strMessage += crlf;
@@ -564,7 +568,10 @@ namespace AlleNex.Utility
                 MessageError = "必须指定SMTP服务器";
                 return false;
             }
-            return ConnectServer();
+            bool sent = ConnectServer();
+            if (!sent && tcpsmtp != null)
+                tcpsmtp.Close();
+            return sent;
         }
 
         //发送
@@ -621,7 +628,7 @@ namespace AlleNex.Utility
             bodyContext.Append(this.Charset.ToLower());
             bodyContext.Append("\"\r\n");
             bodyContext.Append("Content-Transfer-Encoding: base64\r\n\r\n");
-            bodyContext.Append(this.B64Encode(str));
+            bodyContext.Append(Regex.Replace(this.B64Encode(str), "(.{76})(?=.)", "$1\r\n"));
             return bodyContext.ToString();
         }
 

@@ -115,6 +115,7 @@ namespace AlleNex.Utility
 				threads[n].Join();
 			}
 			_geted.Clear();
+			_index=0;
 		}
 
 		public void ThreadGet()
@@ -129,7 +130,7 @@ namespace AlleNex.Utility
 			string newfile=GetImage(weburl,_folder+"/"+_rund+(index2+1).ToString());
 			if(newfile!=null && newfile!="")
 			{
-				replace.Add(ugeted[index2].ToString().ToLower(),newfile);
+				replace[ugeted[index2].ToString().ToLower()]=newfile;
 				lock(this)
 				{
 					_text=_text.Replace(ugeted[index2].ToString(),newfile);
@@ -157,6 +158,7 @@ namespace AlleNex.Utility
 			if(!IsSave(url))
 				return null;
 			HttpWebResponse hp=null;
+			FileStream fs=null;
 			try
 			{
 				if(url.IndexOf("http://")!=0 && url.IndexOf("https://")!=0)
@@ -191,7 +193,7 @@ namespace AlleNex.Utility
 						break;
 				}
 				saveFile+="."+fileType;
-				FileStream fs = new FileStream(_ppath+"\\"+saveFile,FileMode.CreateNew);
+				fs = new FileStream(_ppath+"\\"+saveFile,FileMode.CreateNew);
 				BinaryWriter bf = new BinaryWriter(fs);
 				while(n>0)
 				{
@@ -206,6 +208,10 @@ namespace AlleNex.Utility
 			}
 			catch
 			{
+				if(hp!=null)
+					hp.Close();
+				if(fs!=null)
+					fs.Close();
 				System.Threading.Interlocked.Increment(ref FailNum);
 				return null;
 			}

@@ -40,7 +40,12 @@ namespace AlleNex.Utility
 			bitmap.SetResolution(72,72);
 			Image markimg = new Bitmap(HttpContext.Current.Server.MapPath(wmLoc));
 			if(img_w<markimg.Width || img_h<markimg.Height*2)
+			{
+				Img.Dispose();
+				bitmap.Dispose();
+				markimg.Dispose();
 				return;
+			}
 			Bitmap img_bak=new Bitmap(bitmap);
 			img_bak.SetResolution(Img.HorizontalResolution,Img.VerticalResolution);
 
@@ -112,7 +117,10 @@ namespace AlleNex.Utility
 			int img_h=image.Height;
 			int nheight=img_h*nwidth/img_w;
 			if(nwidth<1 || nheight<1)
+			{
+				image.Dispose();
 				return "";
+			}
 			Bitmap bitmap = new Bitmap(nwidth,nheight,PixelFormat.Format32bppArgb);
 			Graphics g = Graphics.FromImage(bitmap);
 			g.Clear(Color.Transparent);
@@ -124,6 +132,8 @@ namespace AlleNex.Utility
 				g.Dispose();
 			}
 			catch{
+				((Image)bitmap).Dispose();
+				g.Dispose();
 				thumbnailloc="";
 			}
 			return thumbnailloc;

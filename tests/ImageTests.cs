@@ -122,6 +122,17 @@ namespace AlleNex.Utility.Tests
 				Assert.EndsWith(".png", one);
 				Assert.Equal(served["/one.png"].Value, File.ReadAllBytes(Path.Combine(Root, one)));
 				Assert.Equal(4, saver.DownNum);
+
+				// failed saves (no such folder) let their connections go; a second Get reuses a.png's saved file
+				saver.Folder = "nofolder";
+				Assert.Null(saver.GetImage(site + "/one.png"));
+				Assert.Null(saver.GetImage(site + "/one.png"));
+				saver.Folder = "upload";
+				saver.Text = "<img src=\"" + site + "/a.png\"><img src=\"" + site + "/one.png\">";
+				saver.Get();
+				Assert.Equal(5, saver.DownNum);
+				Assert.Equal(3, saver.FailNum);
+				Assert.Equal("<img src=\"" + names[0] + "\"><img src=\"" + saver.Files[4] + "\">", saver.Text);
 			}
 			finally
 			{

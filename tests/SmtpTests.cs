@@ -30,7 +30,7 @@ namespace AlleNex.Utility.Tests
 		// the message the peer received for this subject, with its envelope lines first (written before its 250 reply)
 		public string Received(string subject)
 		{
-			string header = "Subject:=?UTF-8?B?" + Convert.ToBase64String(Encoding.UTF8.GetBytes(subject)) + "?=";
+			string header = "Subject:=?GB2312?B?" + Convert.ToBase64String(Encoding.GetEncoding("GB2312").GetBytes(subject)) + "?=";
 			foreach (string file in Directory.GetFiles(Folder, "*.eml"))
 			{
 				string text = File.ReadAllText(file);
@@ -61,7 +61,6 @@ namespace AlleNex.Utility.Tests
 		ESmtpMail Mail(string subject)
 		{
 			ESmtpMail mail = new ESmtpMail();
-			mail.Charset = "UTF-8";
 			mail.From = "sender@example.com";
 			mail.Subject = subject;
 			mail.Body = "正文";
@@ -70,9 +69,9 @@ namespace AlleNex.Utility.Tests
 
 		static string Part(string message, string type)
 		{
-			Match m = Regex.Match(message, "Content-Type: " + type + ";\r\n charset=\"utf-8\"\r\nContent-Transfer-Encoding: base64\r\n\r\n([A-Za-z0-9+/=]+)");
+			Match m = Regex.Match(message, "Content-Type: " + type + ";\r\n charset=\"gb2312\"\r\nContent-Transfer-Encoding: base64\r\n\r\n([A-Za-z0-9+/=\r\n]+)");
 			Assert.True(m.Success, type);
-			return Encoding.UTF8.GetString(Convert.FromBase64String(m.Groups[1].Value));
+			return Encoding.GetEncoding("GB2312").GetString(Convert.FromBase64String(m.Groups[1].Value));
 		}
 
 		[Fact]
@@ -82,7 +81,7 @@ namespace AlleNex.Utility.Tests
 			mail.FromName = "Sender";
 			mail.ReplyTo = "reply@example.com";
 			mail.Priority = "high";
-			mail.HtmlBody = "<p>正文 html</p>";
+			mail.HtmlBody = "<p>" + new StringBuilder().Insert(0, "正文 html ", 100) + "</p>"; // 1000 bytes: one base64 line would pass the line limit
 			Assert.True(mail.AddRecipient(new string[] { "a@example.com", "b@example.com" }));
 			Assert.True(mail.AddRecipientBCC("hidden@example.com"));
 
@@ -91,11 +90,11 @@ namespace AlleNex.Utility.Tests
 			string message = peer.Received(mail.Subject);
 			Assert.NotNull(message);
 			Assert.Contains("X-Peer-Auth: True\r\nX-Peer-Rcpt: a@example.com,b@example.com,hidden@example.com\r\n", message);
-			Assert.Contains("From:Sender<sender@example.com>\r\nReply-To: reply@example.com\r\nTo:a@example.com<a@example.com>\r\nCC:<b@example.com>,\r\n", message);
-			Assert.Contains("X-Priority:High\r\n", message);
+			Assert.Contains("From:Sender<sender@example.com>\r\nReply-To: reply@example.com\r\nTo:a@example.com<a@example.com>\r\nCC:<b@example.com>\r\n", message);
+			Assert.Contains("X-Priority:1\r\n", message);
 			Assert.Contains("Content-Type: multipart/alternative;", message);
 			Assert.Equal("正文", Part(message, "text/plain"));
-			Assert.Equal("<p>正文 html</p>", Part(message, "text/html"));
+			Assert.Equal(mail.HtmlBody, Part(message, "text/html"));
 
 			Assert.StartsWith("220 ", mail.Logs);
 			Assert.Matches("^EHLO 127.0.0.1\r\n(250-.*\r\n)*250 .*\r\nAUTH LOGIN\r\n334 ", mail.Logs.Substring(mail.Logs.IndexOf("EHLO")));
@@ -129,6 +128,7 @@ namespace AlleNex.Utility.Tests
 			Assert.False(mail.Send("user:wrong@127.0.0.1:" + peer.Port));
 			Assert.StartsWith("535 ", mail.ErrorMessage);
 			Assert.DoesNotContain("MAIL FROM", mail.Logs);
+			Assert.True(mail.Send("user:secret@127.0.0.1:" + peer.Port), mail.ErrorMessage); // the same mail again
 
 			mail = Mail("refused");
 			mail.AddRecipient("refused@example.com");
