@@ -235,10 +235,10 @@ namespace AlleNex.Utility
         }
 
         // b64encode
-        private string B64Encode(string strInput)
+        private string B64Encode(string strInput, Base64FormattingOptions options = Base64FormattingOptions.None)
         {
             Byte[] arrInput = (Charset == "" ? Encoding.Default : Encoding.GetEncoding(Charset)).GetBytes(strInput);
-            return Convert.ToBase64String(arrInput);
+            return Convert.ToBase64String(arrInput, options);
         }
 
         // b64decode
@@ -628,7 +628,7 @@ namespace AlleNex.Utility
             bodyContext.Append(this.Charset.ToLower());
             bodyContext.Append("\"\r\n");
             bodyContext.Append("Content-Transfer-Encoding: base64\r\n\r\n");
-            bodyContext.Append(Regex.Replace(this.B64Encode(str), "(.{76})(?=.)", "$1\r\n"));
+            bodyContext.Append(this.B64Encode(str, Base64FormattingOptions.InsertLineBreaks));
             return bodyContext.ToString();
         }
 
