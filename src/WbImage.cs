@@ -33,8 +33,7 @@ namespace AlleNex.Utility
 				default:
 					return;
 			}
-			Image imgsrc=Img;
-			int img_w=imgsrc.Width;
+			int img_w=Img.Width;
 			int img_h=Img.Height;
 			Bitmap bitmap = new Bitmap(Img,img_w,img_h);
 			bitmap.SetResolution(72,72);
@@ -127,12 +126,12 @@ namespace AlleNex.Utility
 			g.DrawImage(image,new Rectangle(0,0,nwidth,nheight));
 			image.Dispose();
 			try{	
-				((Image)bitmap).Save(HttpContext.Current.Server.MapPath(thumbnailloc),myImageCodecInfo, myEncoderParameters);
-				((Image)bitmap).Dispose();
+				bitmap.Save(HttpContext.Current.Server.MapPath(thumbnailloc),myImageCodecInfo, myEncoderParameters);
+				bitmap.Dispose();
 				g.Dispose();
 			}
 			catch{
-				((Image)bitmap).Dispose();
+				bitmap.Dispose();
 				g.Dispose();
 				thumbnailloc="";
 			}
@@ -172,7 +171,7 @@ namespace AlleNex.Utility
 				string mpath="";
 				try
 				{
-					mpath=HttpContext.Current.Server.MapPath(mmatch.Groups[2].Value);
+					mpath=HttpContext.Current.Server.MapPath(mmatch.Groups["url"].Value);
 					if(!File.Exists(mpath))
 						continue;
 				}
@@ -188,14 +187,13 @@ namespace AlleNex.Utility
 					continue;
 				if(imgH<100 || (double)imgW/(double)imgH<0.5 || (double)imgH/(double)imgW<0.5)
 					continue;
-				pathfile=mmatch.Groups[2].Value;
+				pathfile=mmatch.Groups["url"].Value;
 				break;
 			}
 			if(pathfile!="")
 			{
 				string tbimg=pathfile.Substring(0,pathfile.LastIndexOf("."))+"t.jpg";
-				string img=WbImage.GetThumbnail(pathfile,maxWidth,tbimg);
-				pathfile=img;
+				pathfile=WbImage.GetThumbnail(pathfile,maxWidth,tbimg);
 			}
 			return pathfile;
 		}
