@@ -50,8 +50,7 @@ namespace AlleNex.Utility
 			DownNum=0;
 			FailNum=0;
 			_text="";
-			string[] a =new string[0];
-			_localdomains=a;
+			_localdomains=new string[0];
 			_folder="upload";
 			_replace=new Hashtable();
 			_savedfiles=new ArrayList();
