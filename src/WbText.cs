@@ -78,8 +78,8 @@ namespace AlleNex.Utility
 		/// <returns>字符串长度</returns>
 		static public int StringLength(string str)
 		{
-			Encoding chinessE=Encoding.GetEncoding(936);
-			return chinessE.GetByteCount(str);
+			Encoding chinese=Encoding.GetEncoding(936);
+			return chinese.GetByteCount(str);
 		}
 		/// <summary>
 		/// 去HTML标记
