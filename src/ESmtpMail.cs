@@ -65,7 +65,7 @@ namespace AlleNex.Utility
         public string Subject = "";
         //发送地址列表
         private System.Collections.Hashtable alTo = new System.Collections.Hashtable();
-        //carbon copy送地址列表
+        //抄送地址列表
         private System.Collections.Hashtable alCc = new System.Collections.Hashtable();
 
         private string _strPriority = "Normal"; //Hight Normal Low
