@@ -127,14 +127,12 @@ namespace AlleNex.Utility
 			image.Dispose();
 			try{	
 				bitmap.Save(HttpContext.Current.Server.MapPath(thumbnailloc),myImageCodecInfo, myEncoderParameters);
-				bitmap.Dispose();
-				g.Dispose();
 			}
 			catch{
-				bitmap.Dispose();
-				g.Dispose();
 				thumbnailloc="";
 			}
+			bitmap.Dispose();
+			g.Dispose();
 			return thumbnailloc;
 
 		}
